@@ -75,7 +75,7 @@ namespace ImageManipulation
                     // Because the comparison is strict, a tie keeps the earlier index. For
                     // example, pixel (10,10,10) is 300 from (0,0,0) at index 1 and 300 from
                     // (20,20,20) at index 2, so index 1 stays.
-                    for (int index = 1; index < 192; index++)
+                    for (int index = 1; index < _colors.Length; index++)
                     {
                         Color paletteColor = _colors[index];
 
