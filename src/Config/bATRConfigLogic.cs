@@ -163,7 +163,7 @@ namespace bATR.Config
             }
             catch
             {
-                throw new ApplicationException("Wrong or missing value for attribute: " + valueToParse.Name + ".");
+                throw new ApplicationException("Wrong or missing value for attribute: " + valueToParse?.Name + ".");
             }
         }
         private string parseString(XAttribute valueToParse, string defaultValue)
@@ -181,7 +181,7 @@ namespace bATR.Config
         private string parseRequiredString(XAttribute valueToParse)
         {
             if (valueToParse == null || valueToParse.Value.Length == 0)
-                throw new ApplicationException("string attribute '" + valueToParse.Name + "' missing or empty");
+                throw new ApplicationException("string attribute '" + valueToParse?.Name + "' missing or empty");
             return valueToParse.Value;
         }
         private Point parsePoint(XAttribute valueToParse, Point defaultValue)
@@ -191,7 +191,7 @@ namespace bATR.Config
             try
             {
                 PointConverter converter = new PointConverter();
-                return (Point)converter.ConvertFromString(valueToParse.Value.Replace(";",","));
+                return (Point)converter.ConvertFromInvariantString(valueToParse.Value.Replace(";",","));
             }
             catch
             {
@@ -205,7 +205,7 @@ namespace bATR.Config
             try
             {
                 RectConverter converter = new RectConverter();
-                return (Rect)converter.ConvertFromString(valueToParse.Value.Replace(";", ","));
+                return (Rect)converter.ConvertFromInvariantString(valueToParse.Value.Replace(";", ","));
             }
             catch
             {
@@ -315,7 +315,7 @@ namespace bATR.Config
                 return defaultValue;
             try
             {
-                return double.Parse(valueToParse.Value);
+                return double.Parse(valueToParse.Value, System.Globalization.CultureInfo.InvariantCulture);
             }
             catch
             {
@@ -329,7 +329,7 @@ namespace bATR.Config
                 return null;
             try
             {
-                return double.Parse(valueToParse.Value);
+                return double.Parse(valueToParse.Value, System.Globalization.CultureInfo.InvariantCulture);
             }
             catch
             {

@@ -50,14 +50,14 @@ namespace bATR.Config
             }
         }
 
-        [ConfigurationProperty("clientCacheExpiration", IsRequired = false)]
+        [ConfigurationProperty("clientCacheExpiration", DefaultValue = 7, IsRequired = false)]
         public int ClientCacheExpiration
         {
             get
             {
                 try
                 {
-                    return int.Parse(this["cacheExpiration"].ToString());
+                    return int.Parse(this["clientCacheExpiration"].ToString());
                 }
                 catch
                 {

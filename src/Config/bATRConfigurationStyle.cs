@@ -77,6 +77,8 @@ namespace bATR.Config
         {
             get
             {
+               if (HasFontStyle())
+                   _fontStyle = (FontStyle)new FontStyleConverter().ConvertFromString(fStyle);
                return _fontStyle;
             }
             set
@@ -103,6 +105,8 @@ namespace bATR.Config
         {
             get
             {
+                if (HasFontWeight())
+                    _fontWeight = (FontWeight)new FontWeightConverter().ConvertFromString(fWeight);
                 return _fontWeight;
             }
             set
@@ -131,6 +135,8 @@ namespace bATR.Config
         {
             get
             {
+                if (HasFontStretch())
+                    _fontStretch = (FontStretch)new FontStretchConverter().ConvertFromString(fStretch);
                 return _fontStretch;
             }
             set
@@ -168,7 +174,7 @@ namespace bATR.Config
             }
         }
 
-        [ConfigurationProperty("spaceSize", IsRequired = false)]
+        [ConfigurationProperty("spaceSize", DefaultValue = 5d, IsRequired = false)]
         public double SpaceSize
         {
             get
