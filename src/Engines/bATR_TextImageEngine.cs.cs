@@ -46,10 +46,11 @@ namespace bATR.Engines
 
             // An explicit maxWidth wins over the style's image width, and zero or less falls
             // through. For example, maxWidth 0 with RenderedImageWidth 300 wraps lines at 300
-            // units, while both at zero leave the text unwrapped.
-            if (maxWidth > 0)
+            // units, while both at zero leave the text unwrapped. Letter-spaced text is drawn in one
+            // row, so it is never wrapped and the canvas is measured on that row.
+            if (maxWidth > 0 && fontStyle.CharacterSpacing <= 0)
                 textFormat.MaxTextWidth = (double)maxWidth;
-            else if (fontStyle.RenderedImageWidth > 0)
+            else if (fontStyle.RenderedImageWidth > 0 && fontStyle.CharacterSpacing <= 0)
                 textFormat.MaxTextWidth = (double)fontStyle.RenderedImageWidth;
 
             return DrawText(fontStyle, textFormat, new SolidColorBrush(fontStyle.BackgroundColor), typeFace);
@@ -101,7 +102,7 @@ namespace bATR.Engines
 
             targetBitmap.Render(drawingVisual);
             // Encoding to BMP through a memory stream converts the WPF bitmap into a GDI+ Bitmap.
-            // The stream is left open, which GDI+ needs while a stream-backed Bitmap is in use.
+            // The stream stays open, which GDI+ needs while a stream-backed Bitmap is in use.
             MemoryStream ms = new MemoryStream();
             BitmapEncoder encoder = new BmpBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(targetBitmap));
@@ -114,8 +115,12 @@ namespace bATR.Engines
             finalImage.MakeTransparent(System.Drawing.Color.FromArgb(fontStyle.BackgroundColor.A, fontStyle.BackgroundColor.R, fontStyle.BackgroundColor.G, fontStyle.BackgroundColor.B));
 
             ImageManipulation.OctreeQuantizer quantizer = new ImageManipulation.OctreeQuantizer(255, 8);
-            // The quantized image, not finalImage, is what callers receive.
-            return quantizer.Quantize(finalImage);
+            // The quantized image, not finalImage, is what callers receive; finalImage and its
+            // stream are released once the quantized copy is made.
+            Bitmap quantizedImage = quantizer.Quantize(finalImage);
+            finalImage.Dispose();
+            ms.Dispose();
+            return quantizedImage;
         }
 
         private bool CheckHasFont(Typeface typeFace, bATRStyle fontStyle)
