@@ -221,14 +221,16 @@ namespace bATR.Handlers
         public void RemoveFromCache(string key) {
             Dictionary<string, CacheMonitor.CacheEntry> newCachedItems;
             newCachedItems = CachedItems;
-            newCachedItems.Remove(key);
+            lock (newCachedItems)
+                newCachedItems.Remove(key);
             CachedItems = newCachedItems;
         }
         
         public void AddToCache(CacheMonitor.CacheEntry entryToCache) {
             Dictionary<string, CacheMonitor.CacheEntry> newCachedItems;
             newCachedItems = CachedItems;
-            newCachedItems.Add(entryToCache.Key, entryToCache);
+            lock (newCachedItems)
+                newCachedItems[entryToCache.Key] = entryToCache;
             CachedItems = newCachedItems;
         }
         
