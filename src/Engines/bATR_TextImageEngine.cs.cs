@@ -102,7 +102,7 @@ namespace bATR.Engines
 
             targetBitmap.Render(drawingVisual);
             // Encoding to BMP through a memory stream converts the WPF bitmap into a GDI+ Bitmap.
-            // The stream stays open, which GDI+ needs while a stream-backed Bitmap is in use.
+            // The stream is left open, which GDI+ needs while a stream-backed Bitmap is in use.
             MemoryStream ms = new MemoryStream();
             BitmapEncoder encoder = new BmpBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(targetBitmap));
