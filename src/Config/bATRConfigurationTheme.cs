@@ -42,8 +42,8 @@ namespace bATR.Config
 
                 try
                 {
-                    System.Windows.FontStyleConverter fColverter = new FontStyleConverter();
-                    return (FontStyle)fColverter.ConvertFromString(this.defaultfStyle);
+                    System.Windows.FontStyleConverter converter = new FontStyleConverter();
+                    return (FontStyle)converter.ConvertFromString(this.defaultfStyle);
                 }
                 catch
                 {
@@ -71,8 +71,8 @@ namespace bATR.Config
 
                 try
                 {
-                    System.Windows.FontWeightConverter fColverter = new FontWeightConverter();
-                    return (FontWeight)fColverter.ConvertFromString(this.defaultfWeight);
+                    System.Windows.FontWeightConverter converter = new FontWeightConverter();
+                    return (FontWeight)converter.ConvertFromString(this.defaultfWeight);
                 }
                 catch
                 {
@@ -103,8 +103,8 @@ namespace bATR.Config
 
                 try
                 {
-                    System.Windows.FontStretchConverter fColverter = new FontStretchConverter();
-                    return (FontStretch)fColverter.ConvertFromString(this.defaultfStretch);
+                    System.Windows.FontStretchConverter converter = new FontStretchConverter();
+                    return (FontStretch)converter.ConvertFromString(this.defaultfStretch);
                 }
                 catch
                 {

@@ -132,7 +132,7 @@ namespace bATR.Handlers
 					out string backgroundColor
         )
         {
-        	Regex invalidRequest = new Regex(_bATRConfig.ImagePath.Replace("~/","") + 
+        	Regex newRequest = new Regex(_bATRConfig.ImagePath.Replace("~/","") + 
             													 "/(?<themeName>.*)," +
 									                    		 "(?<styleName>.*)," +
 																 "(?<imageText>.*)," +
@@ -142,7 +142,7 @@ namespace bATR.Handlers
         														 _bATRConfig.ImageExtension,
 															RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
-        	Match validRequest = invalidRequest.Match(stringToParse);
+        	Match validRequest = newRequest.Match(stringToParse);
         	
         	
         	if (!validRequest.Success)

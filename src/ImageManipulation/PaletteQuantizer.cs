@@ -42,7 +42,7 @@ namespace ImageManipulation
 		unsafe protected override byte QuantizePixel(Color32* pixel)
 		{
             // Have I matched a pixel of this same colour before?
-			byte check = 0;			// used as temp storage as well
+			byte colorIndex = 0;			// used as temp storage as well
             
             // Alpha is part of the key, so the same RGB with different alpha values is cached
             // separately.
@@ -51,7 +51,7 @@ namespace ImageManipulation
             if (_colorMap.ContainsKey(argb))
             {
                 
-                check = (byte)(_colorMap[argb]);
+                colorIndex = (byte)(_colorMap[argb]);
 
             }
             else
@@ -61,7 +61,7 @@ namespace ImageManipulation
                 if (pixel->Alpha < 128)
                 {
                     // Mostly transparent pixels take index 0 whatever their colour.
-                    check = 0;
+                    colorIndex = 0;
                 }
                 else
                 {
@@ -89,7 +89,7 @@ namespace ImageManipulation
 
                         if (distance < leastDistance)
                         {
-                            check = (byte)(index);
+                            colorIndex = (byte)(index);
                             leastDistance = distance;
 
                             // And if it's an exact match, exit the loop
@@ -103,10 +103,10 @@ namespace ImageManipulation
                 }
 
                 // Save colour matching value for faster lookup later
-                _colorMap.Add(argb, check);
+                _colorMap.Add(argb, colorIndex);
             }	
             
-			return check;
+			return colorIndex;
 		}
 
 		/// <summary>
