@@ -17,7 +17,7 @@ namespace bATR.Config
 
             } else
             {
-                ConfigFile = System.Web.HttpContext.Current.Server.MapPath(ConfigurationManager.AppSettings["batrConfigFile"].ToString());
+                ConfigFile = System.Web.HttpContext.Current.Server.MapPath(ConfigurationManager.AppSettings["batrConfigFile"]);
             }
 
             LoadConfig();
@@ -51,7 +51,7 @@ namespace bATR.Config
 
 
 
-            var c = (from conf in xd.Elements("bATRConfig")
+            Config = (from conf in xd.Elements("bATRConfig")
                      select new bATRConfig
                      {
                          CacheExpiration = parseInt(conf.Attribute("cacheExpiration"), 300),
@@ -104,8 +104,6 @@ namespace bATR.Config
                                                  }).ToList()
                                    }).ToList()
                      }).FirstOrDefault();
-
-            Config = c;
         }
 
         private TextDecorationLocation parseTextDecorationLocation(XAttribute valueToParse)
@@ -340,7 +338,7 @@ namespace bATR.Config
         {
             if (valueToParse == null || valueToParse.Value.Length == 0)
                 return defaultValue;
-            return valueToParse.Value.ToLower() == bool.TrueString.ToString().ToLower();
+            return valueToParse.Value.ToLower() == bool.TrueString.ToLower();
         }
     }
 }

@@ -231,8 +231,7 @@ namespace bATR.Config
                 try
                 {
                     PointConverter converter = new PointConverter();
-                    Point point = (Point)converter.ConvertFromString(this["textStartPoint"].ToString().Replace(";", ","));
-                    return point;
+                    return (Point)converter.ConvertFromString(this["textStartPoint"].ToString().Replace(";", ","));
                 }
                 catch
                 {
@@ -259,8 +258,7 @@ namespace bATR.Config
                 try
                 {
                     System.Windows.RectConverter converter = new RectConverter();
-                    Rect rect = (Rect)converter.ConvertFromString(this["inlineImageRect"].ToString().Replace(";", ","));
-                    return rect;
+                    return (Rect)converter.ConvertFromString(this["inlineImageRect"].ToString().Replace(";", ","));
                 }
                 catch
                 {

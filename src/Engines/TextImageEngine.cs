@@ -49,9 +49,9 @@ namespace bATR.Engines
             // units, while both at zero leave the text unwrapped. Letter-spaced text is drawn in one
             // row, so it is never wrapped and the canvas is measured on that row.
             if (maxWidth > 0 && fontStyle.CharacterSpacing <= 0)
-                textFormat.MaxTextWidth = (double)maxWidth;
+                textFormat.MaxTextWidth = maxWidth;
             else if (fontStyle.RenderedImageWidth > 0 && fontStyle.CharacterSpacing <= 0)
-                textFormat.MaxTextWidth = (double)fontStyle.RenderedImageWidth;
+                textFormat.MaxTextWidth = fontStyle.RenderedImageWidth;
 
             return DrawText(fontStyle, textFormat, new SolidColorBrush(fontStyle.BackgroundColor), typeFace);
         }
@@ -217,7 +217,7 @@ namespace bATR.Engines
             // runs from FontColor to GradientColor at the given angle.
             if (fontStyle.GradientAngle != null && fontStyle.GradientColor != null)
             {
-                textFormat.SetForegroundBrush(new LinearGradientBrush(fontStyle.FontColor, fontStyle.GradientColor.Value, (double)fontStyle.GradientAngle.Value));
+                textFormat.SetForegroundBrush(new LinearGradientBrush(fontStyle.FontColor, fontStyle.GradientColor.Value, fontStyle.GradientAngle.Value));
             }
 
             // Zero or negative keeps the font's natural line spacing.

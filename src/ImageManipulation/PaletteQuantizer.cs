@@ -79,9 +79,9 @@ namespace ImageManipulation
                     {
                         Color paletteColor = _colors[index];
 
-                        int redDistance = (int)paletteColor.R - red;
-                        int greenDistance = (int)paletteColor.G - green;
-                        int blueDistance = (int)paletteColor.B - blue;
+                        int redDistance = paletteColor.R - red;
+                        int greenDistance = paletteColor.G - green;
+                        int blueDistance = paletteColor.B - blue;
 
                         int distance = (redDistance * redDistance) +
                                        (greenDistance * greenDistance) +
